@@ -1,0 +1,384 @@
+using System;
+using System.Diagnostics;
+using System.Text;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+
+namespace ZennoVex
+{
+    public enum ClientState
+    {
+        Disconnect,
+        Connect
+    }
+
+    public class SocketClient
+    {
+        private string strSockError;
+        //Delegate
+        public delegate void Close_Delegate();
+        public delegate void Connect_Delegate();
+        public delegate void DataReceived_Delegate(string Data);
+        public delegate void Disconnect_Delegate();
+        public delegate void SocketError_Delegate(string ex);
+
+        //Event
+        public event Close_Delegate CloseEvent;
+        public event Connect_Delegate ConnectEvent;
+        public event DataReceived_Delegate DataArrivalEvent;
+        public event Disconnect_Delegate DisconnectEvent;
+        public event SocketError_Delegate ErrorEvent;
+
+        //Variable
+        private bool deleteFlag = false;
+        private Socket Sck;
+        private string ip;
+        private int port;
+        public ClientState SckState { get; private set; }
+        private Thread ReceiveTd;
+        private Thread CheckConnect;
+        private object lock_checkConnect = new object();
+        private object lock_checkOp = new object();
+
+        //Receive Buuffer
+        private uint readDataLen = 1024;
+        private byte[] buffer = new byte[1024];
+
+        public SocketClient()
+        {
+            Sck = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            CheckConnect = new Thread(new ThreadStart(SocketConnected));
+            CheckConnect.IsBackground = true;
+            CheckConnect.Start();
+        }
+
+        public SocketClient(string IP, int port)
+        {
+            ip = IP;
+            this.port = port;
+            Sck = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            CheckConnect = new Thread(new ThreadStart(SocketConnected));
+            CheckConnect.IsBackground = true;
+            CheckConnect.Start();
+        }
+
+        ~SocketClient()
+        {
+            // Setting deleteFlag ends the watcher loop, and the 5 ms sleep gives that thread a
+            // moment to leave it.
+            deleteFlag = true;
+            Thread.Sleep(5);
+            if (ClientState.Connect == this.SckState)
+            {
+                this.Sck.Shutdown(SocketShutdown.Both);
+                this.Sck.Disconnect(true);
+                this.Sck.Close();
+                this.SckState = ClientState.Disconnect;
+            }
+            CloseEvent();
+        }
+        public bool SendData(string data)
+        {
+            if (ClientState.Disconnect == this.SckState)
+            {
+                return false;
+            }
+            try
+            {
+                // The text is encoded with code page 28591. The method returns true when at least
+                // one byte was written.
+                if (0 < Sck.Send(Encoding.GetEncoding(28591).GetBytes(data)))
+                {
+                    return true;
+                }
+                return false;
+            }
+            catch (Exception ex)
+            {
+                // After a send failure, the socket is replaced and the state is set to Disconnect,
+                // so the caller must connect again. No event is raised here.
+                strSockError = ex.ToString();
+                this.Sck.Shutdown(SocketShutdown.Both);
+                this.Sck.Disconnect(true);
+                this.Sck.Close();
+                this.Sck = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                this.SckState = ClientState.Disconnect;
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// 切斷 socket 連線
+        /// <para>切斷完畢，會觸發 CloseEvent</para>
+        /// </summary>
+        public void Socket_Close()
+        {
+            // lock_checkOp keeps close and connect from running together. Calling this while
+            // already disconnected does nothing and raises no CloseEvent.
+            lock (lock_checkOp)
+            {
+                if (ClientState.Disconnect == this.SckState)
+                {
+                    return;
+                }
+
+                this.Sck.Shutdown(SocketShutdown.Both);
+                this.Sck.Disconnect(true);
+                this.Sck.Close();
+                this.Sck = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                this.SckState = ClientState.Disconnect;
+                CloseEvent();
+            }
+        }
+
+        /// <summary>
+        /// 使用指定的 connect IP 和 port，並建立 socket connection
+        /// <para>丟入與 device 之間能夠正常 communiclation 的 network information（三次） ：
+        /// Device IP : "192.168.1.2", Port : 10005, 1. cable 2. direct link 3. switch network segment
+        /// </para>
+        /// <para>建立 socket 之後，如果成功，會觸發 ConnectEvent</para>
+        /// <para>或是失敗，會觸發 ErrorEvent，上層可依此機制來構建 software 的 auto connect 迴圈</para>
+        /// </summary>
+        [DebuggerStepThrough]
+        public void Socket_Connect()
+        {
+            try
+            {
+                lock (lock_checkOp)
+                {
+                    // Any existing link is shut down and replaced with a fresh socket, because a
+                    // closed Socket object cannot be connected again.
+                    if (ClientState.Connect == this.SckState || this.Sck.Connected)
+                    {
+                        this.Sck.Shutdown(SocketShutdown.Both);
+                        this.Sck.Disconnect(true);
+                        this.SckState = ClientState.Disconnect;
+
+                        this.Sck.Close();
+                        this.Sck = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                    }
+                    // The state is set to Connect before BeginConnect, so it is already in place
+                    // when the callback starts receiving. It is set back to Disconnect below if
+                    // the link is not up after the wait.
+                    this.SckState = ClientState.Connect;
+                    IAsyncResult result = Sck.BeginConnect(new IPEndPoint(IPAddress.Parse(ip), port), new AsyncCallback(connectedCallback), Sck);
+                    // This waits at most 3000 ms. A timeout is detected only through
+                    // Sck.Connected, not through the result of the wait.
+                    result.AsyncWaitHandle.WaitOne(3000, true);
+                    if (!Sck.Connected)
+                    {
+                        this.SckState = ClientState.Disconnect;
+                        this.Sck.Close();
+                        this.Sck = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                        //刻意當作 error，讓上層知道 conncet 沒有成功，就可以做 auto-connect machanism
+                        throw new Exception("Fail to connect, please try to reset power with server device.");
+                    }
+
+                    ConnectEvent();
+                }
+            }
+            catch (Exception ex)
+            {
+                // Every failure, including the timeout thrown above, is reported only through
+                // ErrorEvent. Nothing is thrown to the caller, which can retry from that event.
+                ErrorEvent(ex.Message.ToString());
+            }
+        }
+        /// <summary>
+        /// 使用指定的 connect IP 和 port，並建立 socket connection
+        /// <para>丟入與 device 之間能夠正常 communiclation 的 network information（三次） ：
+        /// Device IP : "192.168.1.2", Port : 10005, 1. cable 2. direct link 3. switch network segment
+        /// </para>
+        /// <para>建立 socket 之後，如果成功，會觸發 ConnectEvent </para>
+        /// <para>或是失敗，會觸發 ErrorEvent，上層可依此機制來構建 software 的 auto connect 迴圈</para>
+        /// </summary>
+        /// <param name="IP">TCP Server IP Address</param>
+        /// <param name="port">TCP Server Port number</param>
+        public void Socket_Connect(string IP, int port)
+        {
+            ip = IP;
+            this.port = port;
+            Socket_Connect();
+        }
+        /// <summary>
+        /// 以同步方式持續接收 socket 傳來的資料
+        /// </summary>
+        private void ReceiveProc()
+        {
+            try
+            {
+                int Length;
+                byte[] buffer = new byte[readDataLen];
+                string str;
+                // This loops until the state leaves Connect. A zero-length read still raises
+                // DataArrivalEvent with an empty string.
+                while (this.SckState == ClientState.Connect)
+                {
+                    Length = Sck.Receive(buffer);
+                    str = Encoding.Default.GetString(buffer, 0, Length);
+                    DataArrivalEvent(str);
+                    Thread.Sleep(0);
+                }
+            }
+            catch (Exception ex)
+            {
+                ErrorEvent(ex.ToString());
+            }
+        }
+
+        /// <summary>
+        /// 測試斷線與否
+        /// </summary>
+        private void SocketConnected()
+        {
+            while (!deleteFlag)
+            {
+                // TryEnter skips this round instead of blocking while OnReceiveCallback holds the
+                // same lock. The watcher and the receive callback therefore never change SckState
+                // at the same time.
+                if (Sck != null && Monitor.TryEnter(lock_checkConnect))
+                {
+                    try
+                    {
+                        // The read poll returns true when data is waiting or when the peer has
+                        // closed. With zero bytes available, that means the link is closed. The
+                        // check runs twice, each poll waiting up to 2000 microseconds, and only
+                        // while the state is Connect. This keeps a single readable-but-empty
+                        // result from raising DisconnectEvent.
+                        if ((Sck.Poll(2000, SelectMode.SelectRead) && (Sck.Available == 0)
+                            && this.SckState == ClientState.Connect)
+                            && (Sck.Poll(2000, SelectMode.SelectRead) && (Sck.Available == 0)))
+                        {
+                            this.SckState = ClientState.Disconnect;
+                            DisconnectEvent();
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        ErrorEvent(ex.ToString());
+                    }
+                    finally
+                    {
+                        Monitor.Exit(lock_checkConnect);
+                    }
+                }
+
+                // The watcher checks about every 100 ms until deleteFlag is set. As a background
+                // thread, it does not keep the process alive.
+                Thread.Sleep(100);
+            }
+        }
+        /// <summary>
+        /// BeginConnect 的 Callback 函式
+        /// </summary>
+        /// <param name="iar"></param>
+        private void connectedCallback(IAsyncResult iar)
+        {
+            lock (lock_checkOp)
+            {
+                Socket client = iar.AsyncState as Socket;
+                try
+                {
+                    client.EndConnect(iar);
+                    StartKeepAlive();
+                }
+                catch (Exception ex)
+                {
+                    ErrorEvent(ex.ToString());
+                }
+            }
+        }
+
+        /// <summary>
+        /// 持續不斷接收 socket 傳來的資料
+        /// </summary>
+        private void StartKeepAlive()
+        {
+            Sck.BeginReceive(buffer, 0, buffer.Length, SocketFlags.None, new AsyncCallback(OnReceiveCallback), Sck);
+        }
+        /// <summary>
+        /// BeginReceive 的 Callback 函式
+        /// </summary>
+        /// <param name="ar"></param>
+        private void OnReceiveCallback(IAsyncResult ar)
+        {
+            try
+            {
+                lock (lock_checkConnect)
+                {
+                    //此時的 socket 是關閉狀態，表示不需要接收資料
+                    if (ClientState.Disconnect == SckState)
+                        return;
+
+                    //取出此次的 socket connection 來接收資料
+                    Socket rx_sock = ar.AsyncState as Socket;
+                    if (null == rx_sock)
+                        return;
+
+                    //收到的資料大於 0，在進入這個 callback 函式前，如果網路斷了，
+                    //這裡會收到大小為 0 的資料，這時應該要把自己目前的 socket 關閉
+                    int rx_len = rx_sock.EndReceive(ar);
+                    // A zero-length read means the peer closed the link. DisconnectEvent fires
+                    // only if the socket still reports Connected.
+                    if (0 < rx_len)
+                    {
+                        byte[] data = new byte[rx_len];
+                        // The received bytes are copied out because the shared buffer is cleared
+                        // and reused for the next receive in finally.
+                        Array.ConstrainedCopy(buffer, 0, data, 0, rx_len);
+                        string str = Encoding.Default.GetString(data, 0, rx_len);
+                        DataArrivalEvent(str);
+                    }
+                    else if (Sck.Connected)
+                    {
+                        this.SckState = ClientState.Disconnect;
+                        DisconnectEvent();
+                    }
+                }
+            }
+            catch (SocketException e)
+            {
+                //紀錄目前 lib 所發生錯誤的原因
+                strSockError = e.ToString();
+
+                //如果不是正常關閉，就會發生錯誤
+                if (10054 == e.ErrorCode)
+                {
+                    // For this error code, the socket is replaced and the state set to Disconnect
+                    // without raising any event. Other socket errors fall through to finally.
+                    strSockError = e.ToString();
+                    this.Sck.Shutdown(SocketShutdown.Both);
+                    this.Sck.Disconnect(true);
+                    this.Sck.Close();
+                    this.Sck = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                    this.SckState = ClientState.Disconnect;
+
+                    return;
+                }
+            }
+            finally
+            {
+                // finally runs on every path, including the early returns, so the next receive is
+                // issued whenever Sck is still connected.
+                Array.Clear(buffer, 0, buffer.Length);
+                if (Sck.Connected)
+                {
+                    try
+                    {
+                        Sck.BeginReceive(buffer, 0, buffer.Length, SocketFlags.None, new AsyncCallback(OnReceiveCallback), Sck);
+                    }
+                    catch (Exception ex)
+                    {
+                        strSockError = ex.ToString();
+                        this.Sck.Shutdown(SocketShutdown.Both);
+                        this.Sck.Disconnect(true);
+                        this.Sck.Close();
+                        this.Sck = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                        this.SckState = ClientState.Disconnect;
+                    }
+                }
+            }
+        }
+    }
+}
