@@ -360,9 +360,9 @@ namespace ZennoVex
             finally
             {
                 // finally runs on every path, including the early returns, so the next receive is
-                // issued whenever Sck is still connected.
+                // issued only while Sck is still connected and SckState is still Connect.
                 Array.Clear(buffer, 0, buffer.Length);
-                if (Sck.Connected)
+                if (Sck.Connected && ClientState.Connect == SckState)
                 {
                     try
                     {

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using Xunit;
 using ZennoVex;
 
@@ -109,6 +110,18 @@ public class SocketClientTests : IDisposable
         Socket peer = this.Accept();
         Assert.Equal(0, old.Receive(new byte[1]));
         this.AssertArrives(peer, "again");
+    }
+
+    [Fact]
+    public void ServerCloseRaisesDisconnectEventAndConnectWorksAfter()
+    {
+        Socket peer = this.Connect();
+        peer.Shutdown(SocketShutdown.Both);
+        peer.Close();
+        Assert.Equal("Disconnect", this.Next());
+        Assert.Equal(ClientState.Disconnect, this.client.SckState);
+        Thread.Sleep(500);
+        this.AssertArrives(this.Connect(), "back");
     }
 
     [Fact]
