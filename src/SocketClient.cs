@@ -147,17 +147,17 @@ namespace ZennoVex
             {
                 lock (lock_checkOp)
                 {
-                    // Any existing link is shut down and replaced with a fresh socket, because a
-                    // closed Socket object cannot be connected again.
+                    // A live link is shut down first. The socket is then always closed and replaced
+                    // with a fresh one, because a closed or dropped Socket object cannot be
+                    // connected again.
                     if (ClientState.Connect == this.SckState || this.Sck.Connected)
                     {
                         this.Sck.Shutdown(SocketShutdown.Both);
                         this.Sck.Disconnect(true);
                         this.SckState = ClientState.Disconnect;
-
-                        this.Sck.Close();
-                        this.Sck = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                     }
+                    this.Sck.Close();
+                    this.Sck = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                     // The state is set to Connect before BeginConnect, so it is already in place
                     // when the callback starts receiving. It is set back to Disconnect below if
                     // the link is not up after the wait.

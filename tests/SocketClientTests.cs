@@ -125,6 +125,16 @@ public class SocketClientTests : IDisposable
     }
 
     [Fact]
+    public void ServerResetRaisesDisconnectEventAndFirstConnectWorks()
+    {
+        Socket peer = this.Connect();
+        peer.LingerState = new LingerOption(true, 0);
+        peer.Close();
+        Assert.Equal("Disconnect", this.Next());
+        this.AssertArrives(this.Connect(), "back");
+    }
+
+    [Fact]
     public void FailedConnectRaisesErrorEvent()
     {
         int port = this.Port;
