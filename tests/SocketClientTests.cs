@@ -41,7 +41,7 @@ public class SocketClientTests : IDisposable
     private string Next() => this.events.TryTake(out string e, Timeout) ? e : "no event";
 
     // Passes over the events that come before the expected one: the watcher thread may also
-    // report the end of a link that the client itself shuts down.
+    // report the end of a link that the client itself shuts down or fails to open.
     private void WaitFor(string expected)
     {
         string e;
@@ -140,7 +140,7 @@ public class SocketClientTests : IDisposable
         int port = this.Port;
         this.server.Stop();
         this.client.Socket_Connect("127.0.0.1", port);
-        Assert.Equal("Error", this.Next());
+        this.WaitFor("Error");
         Assert.Equal(ClientState.Disconnect, this.client.SckState);
     }
 }
