@@ -161,8 +161,9 @@ namespace ZennoVex
                     // The state is set to Connect before BeginConnect, so it is already in place
                     // when the callback starts receiving. It is set back to Disconnect below if
                     // the link is not up after the wait.
+                    IPEndPoint endPoint = new IPEndPoint(IPAddress.Parse(ip), port);
                     this.SckState = ClientState.Connect;
-                    IAsyncResult result = Sck.BeginConnect(new IPEndPoint(IPAddress.Parse(ip), port), new AsyncCallback(connectedCallback), Sck);
+                    IAsyncResult result = Sck.BeginConnect(endPoint, new AsyncCallback(connectedCallback), Sck);
                     // This waits at most 3000 ms. A timeout is detected only through
                     // Sck.Connected, not through the result of the wait.
                     result.AsyncWaitHandle.WaitOne(3000, true);

@@ -143,4 +143,16 @@ public class SocketClientTests : IDisposable
         this.WaitFor("Error");
         Assert.Equal(ClientState.Disconnect, this.client.SckState);
     }
+
+    [Fact]
+    public void ConnectWithAddressThatIsNoIpRaisesErrorEvent()
+    {
+        this.client.Socket_Connect("not.an.ip", this.Port);
+        Assert.Equal("Error", this.Next());
+        Assert.Equal(ClientState.Disconnect, this.client.SckState);
+        Assert.False(this.client.SendData("lost"));
+        Assert.False(this.events.TryTake(out _, 500));
+        this.client.Socket_Connect("127.0.0.1", this.Port);
+        Assert.Equal("Connect", this.Next());
+    }
 }
