@@ -147,9 +147,8 @@ namespace ZennoVex
             {
                 lock (lock_checkOp)
                 {
-                    // A live link is shut down first. The socket is then always closed and replaced
-                    // with a fresh one, because a closed or dropped Socket object cannot be
-                    // connected again.
+                    // A live link is shut down first. Every connect then replaces the socket with a
+                    // fresh one, because a closed or dropped Socket object cannot connect again.
                     if (ClientState.Connect == this.SckState || this.Sck.Connected)
                     {
                         this.Sck.Shutdown(SocketShutdown.Both);
