@@ -41,7 +41,7 @@ public class SocketClientTests : IDisposable
     private string Next() => this.events.TryTake(out string e, Timeout) ? e : "no event";
 
     // Passes over the events that come before the expected one: the watcher thread may also
-    // report the end of a link that the client itself shuts down or fails to open.
+    // report the end of a link, or of a socket, that the client itself closes or fails to open.
     private void WaitFor(string expected)
     {
         string e;
@@ -153,6 +153,7 @@ public class SocketClientTests : IDisposable
         Assert.False(this.client.SendData("lost"));
         Assert.False(this.events.TryTake(out _, 500));
         this.client.Socket_Connect("127.0.0.1", this.Port);
-        Assert.Equal("Connect", this.Next());
+        this.WaitFor("Connect");
+        Assert.Equal(ClientState.Connect, this.client.SckState);
     }
 }
