@@ -76,7 +76,7 @@ namespace ZennoVex
                 this.Sck.Close();
                 this.SckState = ClientState.Disconnect;
             }
-            CloseEvent();
+            CloseEvent?.Invoke();
         }
         public bool SendData(string data)
         {
@@ -128,7 +128,7 @@ namespace ZennoVex
                 this.Sck.Close();
                 this.Sck = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 this.SckState = ClientState.Disconnect;
-                CloseEvent();
+                CloseEvent?.Invoke();
             }
         }
 
@@ -175,14 +175,14 @@ namespace ZennoVex
                         throw new Exception("Fail to connect, please try to reset power with server device.");
                     }
 
-                    ConnectEvent();
+                    ConnectEvent?.Invoke();
                 }
             }
             catch (Exception ex)
             {
                 // Every failure, including the timeout thrown above, is reported only through
                 // ErrorEvent. Nothing is thrown to the caller, which can retry from that event.
-                ErrorEvent(ex.Message.ToString());
+                ErrorEvent?.Invoke(ex.Message.ToString());
             }
         }
         /// <summary>
@@ -217,13 +217,13 @@ namespace ZennoVex
                 {
                     Length = Sck.Receive(buffer);
                     str = Encoding.Default.GetString(buffer, 0, Length);
-                    DataArrivalEvent(str);
+                    DataArrivalEvent?.Invoke(str);
                     Thread.Sleep(0);
                 }
             }
             catch (Exception ex)
             {
-                ErrorEvent(ex.ToString());
+                ErrorEvent?.Invoke(ex.ToString());
             }
         }
 
@@ -251,12 +251,12 @@ namespace ZennoVex
                             && (Sck.Poll(2000, SelectMode.SelectRead) && (Sck.Available == 0)))
                         {
                             this.SckState = ClientState.Disconnect;
-                            DisconnectEvent();
+                            DisconnectEvent?.Invoke();
                         }
                     }
                     catch (Exception ex)
                     {
-                        ErrorEvent(ex.ToString());
+                        ErrorEvent?.Invoke(ex.ToString());
                     }
                     finally
                     {
@@ -285,7 +285,7 @@ namespace ZennoVex
                 }
                 catch (Exception ex)
                 {
-                    ErrorEvent(ex.ToString());
+                    ErrorEvent?.Invoke(ex.ToString());
                 }
             }
         }
@@ -328,12 +328,12 @@ namespace ZennoVex
                         // and reused for the next receive in finally.
                         Array.ConstrainedCopy(buffer, 0, data, 0, rx_len);
                         string str = Encoding.Default.GetString(data, 0, rx_len);
-                        DataArrivalEvent(str);
+                        DataArrivalEvent?.Invoke(str);
                     }
                     else if (Sck.Connected)
                     {
                         this.SckState = ClientState.Disconnect;
-                        DisconnectEvent();
+                        DisconnectEvent?.Invoke();
                     }
                 }
             }

@@ -101,6 +101,17 @@ public class SocketClientTests : IDisposable
     }
 
     [Fact]
+    public void ConnectAndCloseNeedNoSubscribedEvents()
+    {
+        SocketClient bare = new SocketClient("127.0.0.1", this.Port);
+        bare.Socket_Connect();
+        Assert.Equal(ClientState.Connect, bare.SckState);
+        this.Accept();
+        bare.Socket_Close();
+        Assert.Equal(ClientState.Disconnect, bare.SckState);
+    }
+
+    [Fact]
     public void ReconnectWhileConnectedReplacesTheLink()
     {
         Socket old = this.Connect();
