@@ -345,14 +345,15 @@ namespace ZennoVex
                 //如果不是正常關閉，就會發生錯誤
                 if (10054 == e.ErrorCode)
                 {
-                    // For this error code, the socket is replaced and the state set to Disconnect
-                    // without raising any event. Other socket errors fall through to finally.
+                    // For this error code, the socket is replaced, the state set to Disconnect and
+                    // DisconnectEvent raised. Other socket errors fall through to finally.
                     strSockError = e.ToString();
                     this.Sck.Shutdown(SocketShutdown.Both);
                     this.Sck.Disconnect(true);
                     this.Sck.Close();
                     this.Sck = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                     this.SckState = ClientState.Disconnect;
+                    DisconnectEvent?.Invoke();
 
                     return;
                 }
