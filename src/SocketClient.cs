@@ -278,6 +278,9 @@ namespace ZennoVex
             lock (lock_checkOp)
             {
                 Socket client = iar.AsyncState as Socket;
+                // Socket_Connect has already closed and reported a socket that it gave up on.
+                if (client != this.Sck)
+                    return;
                 try
                 {
                     client.EndConnect(iar);
