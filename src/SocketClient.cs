@@ -216,7 +216,7 @@ namespace ZennoVex
                 while (this.SckState == ClientState.Connect)
                 {
                     Length = Sck.Receive(buffer);
-                    str = Encoding.Default.GetString(buffer, 0, Length);
+                    str = Encoding.GetEncoding(28591).GetString(buffer, 0, Length);
                     DataArrivalEvent?.Invoke(str);
                     Thread.Sleep(0);
                 }
@@ -330,7 +330,7 @@ namespace ZennoVex
                         // The received bytes are copied out because the shared buffer is cleared
                         // and reused for the next receive in finally.
                         Array.ConstrainedCopy(buffer, 0, data, 0, rx_len);
-                        string str = Encoding.Default.GetString(data, 0, rx_len);
+                        string str = Encoding.GetEncoding(28591).GetString(data, 0, rx_len);
                         DataArrivalEvent?.Invoke(str);
                     }
                     else if (Sck.Connected)
