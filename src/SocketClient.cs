@@ -157,12 +157,12 @@ namespace ZennoVex
                     }
                     this.Sck.Close();
                     this.Sck = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                    // The state is set to Connect before BeginConnect, so it is already in place
-                    // when the callback starts receiving. It is set back to Disconnect below if
-                    // the link is not up after the wait.
+                    // The state is set to Connect once BeginConnect has started, as a socket not yet
+                    // connecting polls readable and the watcher would report it dropped. It is set
+                    // back to Disconnect below if the link is not up after the wait.
                     IPEndPoint endPoint = new IPEndPoint(IPAddress.Parse(ip), port);
-                    this.SckState = ClientState.Connect;
                     IAsyncResult result = Sck.BeginConnect(endPoint, new AsyncCallback(connectedCallback), Sck);
+                    this.SckState = ClientState.Connect;
                     // This waits at most 3000 ms. A timeout is detected only through
                     // Sck.Connected, not through the result of the wait.
                     result.AsyncWaitHandle.WaitOne(3000, true);
