@@ -315,8 +315,9 @@ namespace ZennoVex
                         return;
 
                     //取出此次的 socket connection 來接收資料
+                    // A receive on a socket that has since been replaced is left alone.
                     Socket rx_sock = ar.AsyncState as Socket;
-                    if (null == rx_sock)
+                    if (null == rx_sock || rx_sock != this.Sck)
                         return;
 
                     //收到的資料大於 0，在進入這個 callback 函式前，如果網路斷了，
@@ -364,9 +365,10 @@ namespace ZennoVex
             finally
             {
                 // finally runs on every path, including the early returns, so the next receive is
-                // issued only while Sck is still connected and SckState is still Connect.
+                // issued only while Sck is still connected, SckState is still Connect and Sck is
+                // the socket of this receive.
                 Array.Clear(buffer, 0, buffer.Length);
-                if (Sck.Connected && ClientState.Connect == SckState)
+                if (Sck.Connected && ClientState.Connect == SckState && ar.AsyncState == Sck)
                 {
                     try
                     {
