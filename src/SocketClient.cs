@@ -123,11 +123,13 @@ namespace ZennoVex
                     return;
                 }
 
+                // The state goes first, so that the watcher and the receive callback do not take
+                // this shutdown for a link dropped by the device.
+                this.SckState = ClientState.Disconnect;
                 this.Sck.Shutdown(SocketShutdown.Both);
                 this.Sck.Disconnect(true);
                 this.Sck.Close();
                 this.Sck = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                this.SckState = ClientState.Disconnect;
                 CloseEvent?.Invoke();
             }
         }
@@ -151,9 +153,10 @@ namespace ZennoVex
                     // fresh one, because a closed or dropped Socket object cannot connect again.
                     if (ClientState.Connect == this.SckState || this.Sck.Connected)
                     {
+                        // As in Socket_Close, the state goes first.
+                        this.SckState = ClientState.Disconnect;
                         this.Sck.Shutdown(SocketShutdown.Both);
                         this.Sck.Disconnect(true);
-                        this.SckState = ClientState.Disconnect;
                     }
                     this.Sck.Close();
                     this.Sck = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
