@@ -257,6 +257,11 @@ namespace ZennoVex
                             DisconnectEvent?.Invoke();
                         }
                     }
+                    catch (ObjectDisposedException)
+                    {
+                        // Socket_Connect and Socket_Close close the socket that this round may be
+                        // polling. That is no error of the link.
+                    }
                     catch (Exception ex)
                     {
                         ErrorEvent?.Invoke(ex.ToString());
