@@ -160,12 +160,11 @@ namespace ZennoVex
                     }
                     this.Sck.Close();
                     this.Sck = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                    // The state is set to Connect once BeginConnect has started, as a socket not yet
-                    // connecting polls readable and the watcher would report it dropped. It is set
-                    // back to Disconnect below if the link is not up after the wait.
+                    // The state is set to Connect only once the link is up: until then the socket
+                    // may poll readable (not yet connecting, or refused), and the watcher would
+                    // report a dropped link.
                     IPEndPoint endPoint = new IPEndPoint(IPAddress.Parse(ip), port);
                     IAsyncResult result = Sck.BeginConnect(endPoint, new AsyncCallback(connectedCallback), Sck);
-                    this.SckState = ClientState.Connect;
                     // This waits at most 3000 ms. A timeout is detected only through
                     // Sck.Connected, not through the result of the wait.
                     result.AsyncWaitHandle.WaitOne(3000, true);
@@ -178,6 +177,7 @@ namespace ZennoVex
                         throw new Exception("Fail to connect, please try to reset power with server device.");
                     }
 
+                    this.SckState = ClientState.Connect;
                     ConnectEvent?.Invoke();
                 }
             }
