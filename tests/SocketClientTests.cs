@@ -40,19 +40,6 @@ public class SocketClientTests : IDisposable
 
     private string Next() => this.events.TryTake(out string e, Timeout) ? e : "no event";
 
-    // Passes over the events that come before the expected one: the watcher thread may also
-    // report the end of a link, or of a socket, that the client itself closes or fails to open.
-    private void WaitFor(string expected)
-    {
-        string e;
-        do
-        {
-            e = this.Next();
-        }
-        while (e != expected && e != "no event");
-        Assert.Equal(expected, e);
-    }
-
     private Socket Accept()
     {
         Socket peer = this.server.AcceptSocket();
@@ -72,7 +59,7 @@ public class SocketClientTests : IDisposable
     private void AssertArrives(Socket peer, string text)
     {
         peer.Send(Encoding.ASCII.GetBytes(text));
-        this.WaitFor("Data:" + text);
+        Assert.Equal("Data:" + text, this.Next());
     }
 
     [Fact]
@@ -92,7 +79,7 @@ public class SocketClientTests : IDisposable
     {
         this.Connect();
         this.client.Socket_Close();
-        this.WaitFor("Close");
+        Assert.Equal("Close", this.Next());
         Assert.Equal(ClientState.Disconnect, this.client.SckState);
         Assert.False(this.client.SendData("lost"));
         this.client.Socket_Close();
@@ -116,7 +103,7 @@ public class SocketClientTests : IDisposable
     {
         Socket old = this.Connect();
         this.client.Socket_Connect();
-        this.WaitFor("Connect");
+        Assert.Equal("Connect", this.Next());
         Assert.Equal(ClientState.Connect, this.client.SckState);
         Socket peer = this.Accept();
         Assert.Equal(0, old.Receive(new byte[1]));
@@ -151,7 +138,7 @@ public class SocketClientTests : IDisposable
         int port = this.Port;
         this.server.Stop();
         this.client.Socket_Connect("127.0.0.1", port);
-        this.WaitFor("Error");
+        Assert.Equal("Error", this.Next());
         Assert.Equal(ClientState.Disconnect, this.client.SckState);
     }
 
@@ -164,7 +151,7 @@ public class SocketClientTests : IDisposable
         Assert.False(this.client.SendData("lost"));
         Assert.False(this.events.TryTake(out _, 500));
         this.client.Socket_Connect("127.0.0.1", this.Port);
-        this.WaitFor("Connect");
+        Assert.Equal("Connect", this.Next());
         Assert.Equal(ClientState.Connect, this.client.SckState);
     }
 }
