@@ -292,7 +292,7 @@ namespace ZennoVex
                 try
                 {
                     client.EndConnect(iar);
-                    StartKeepAlive();
+                    StartReceive();
                 }
                 catch (Exception ex)
                 {
@@ -304,7 +304,7 @@ namespace ZennoVex
         /// <summary>
         /// 持續不斷接收 socket 傳來的資料
         /// </summary>
-        private void StartKeepAlive()
+        private void StartReceive()
         {
             Sck.BeginReceive(buffer, 0, buffer.Length, SocketFlags.None, new AsyncCallback(OnReceiveCallback), Sck);
         }
