@@ -48,7 +48,7 @@ namespace ZennoVex
         public SocketClient()
         {
             Sck = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            CheckConnect = new Thread(new ThreadStart(SocketConnected));
+            CheckConnect = new Thread(new ThreadStart(CheckConnectProc));
             CheckConnect.IsBackground = true;
             CheckConnect.Start();
         }
@@ -58,7 +58,7 @@ namespace ZennoVex
             ip = IP;
             this.port = port;
             Sck = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            CheckConnect = new Thread(new ThreadStart(SocketConnected));
+            CheckConnect = new Thread(new ThreadStart(CheckConnectProc));
             CheckConnect.IsBackground = true;
             CheckConnect.Start();
         }
@@ -233,7 +233,7 @@ namespace ZennoVex
         /// <summary>
         /// 測試斷線與否
         /// </summary>
-        private void SocketConnected()
+        private void CheckConnectProc()
         {
             while (!deleteFlag)
             {
