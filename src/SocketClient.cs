@@ -163,8 +163,7 @@ namespace ZennoVex
                     // The state is set to Connect only once the link is up: until then the socket
                     // may poll readable (not yet connecting, or refused), and the watcher would
                     // report a dropped link.
-                    IPEndPoint endPoint = new IPEndPoint(IPAddress.Parse(ip), port);
-                    IAsyncResult result = Sck.BeginConnect(endPoint, new AsyncCallback(connectedCallback), Sck);
+                    IAsyncResult result = Sck.BeginConnect(new IPEndPoint(IPAddress.Parse(ip), port), new AsyncCallback(connectedCallback), Sck);
                     // This waits at most 3000 ms. A timeout is detected only through
                     // Sck.Connected, not through the result of the wait.
                     result.AsyncWaitHandle.WaitOne(3000, true);
@@ -185,7 +184,7 @@ namespace ZennoVex
             {
                 // Every failure, including the timeout thrown above, is reported only through
                 // ErrorEvent. Nothing is thrown to the caller, which can retry from that event.
-                ErrorEvent?.Invoke(ex.Message.ToString());
+                ErrorEvent?.Invoke(ex.Message);
             }
         }
         /// <summary>
@@ -359,7 +358,6 @@ namespace ZennoVex
                 {
                     // For this error code, the socket is replaced, the state set to Disconnect and
                     // DisconnectEvent raised. Other socket errors fall through to finally.
-                    strSockError = e.ToString();
                     this.Sck.Shutdown(SocketShutdown.Both);
                     this.Sck.Disconnect(true);
                     this.Sck.Close();
